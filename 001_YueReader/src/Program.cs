@@ -1,0 +1,28 @@
+using System;
+using System.Windows.Forms;
+
+namespace YueReader
+{
+    internal static class Program
+    {
+        /// <summary>
+        /// Windows Forms requires the UI thread to be single-threaded apartment.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            ApplicationConfiguration.Initialize();
+            Application.Run(new MainForm(args));
+        }
+    }
+    internal static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            // Must run before any window is created, which is why Initialize precedes Run.
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        }
+    }
+}
