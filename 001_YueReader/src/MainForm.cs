@@ -508,7 +508,6 @@ namespace YueReader
             using (var dlg = new FolderBrowserDialog())
             {
                 dlg.Description = "选择 Piper 语音模型目录（内含 *.onnx）";
-                dlg.UseDescriptionForTitle = true;
                 if (dlg.ShowDialog(this) == DialogResult.OK)
                     Fire(_web, "window.YueNative && window.YueNative.onPathPicked", JQuote(kind) + ", " + JQuote(dlg.SelectedPath));
             }

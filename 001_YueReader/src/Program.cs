@@ -22,7 +22,7 @@ namespace YueReader
             Application.EnableVisualStyles();
             // Must run before any window is created, which is why Initialize precedes Run.
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+            // PerMonitorV2 DPI awareness comes from app.manifest (net48 has no Application.SetHighDpiMode).
         }
     }
 }

@@ -89,6 +89,8 @@ namespace YueReader
                 // to 10.
                 s.Rate = System.Math.Max(-10, System.Math.Min(10, r));
 
+                // The page sends the voice's Id; SelectVoice and SSML's <voice name> take its Name.
+                if (!string.IsNullOrEmpty(voiceId)) voiceId = s.GetInstalledVoices().FirstOrDefault(v => v.VoiceInfo.Id == voiceId)?.VoiceInfo.Name ?? voiceId;
                 // 尝试选声音
                 try
                 {
@@ -198,26 +200,27 @@ namespace YueReader
                 RedirectStandardError = true,
                 RedirectStandardOutput = true,
                 CreateNoWindow = true,
-                StandardInputEncoding = new System.Text.UTF8Encoding(false), // 关键：必须 UTF-8 无 BOM，中文才能被正确识别
             };
+            var args = new List<string>();
             // The working directory is the exe's folder.
             psi.WorkingDirectory = System.IO.Path.GetDirectoryName(exe) ?? "";
-            psi.ArgumentList.Add("--model");
-            psi.ArgumentList.Add(modelPath);
-            psi.ArgumentList.Add("--output_file");
-            psi.ArgumentList.Add(outFile);
+            args.Add("--model");
+            args.Add(modelPath);
+            args.Add("--output_file");
+            args.Add(outFile);
             // Parsing and formatting use the invariant culture so "1.2" works under any locale;
             // 1.23456 is passed as "1.235". An empty, unparsable or ≤0.05 value leaves the flag
             // out.
             if (double.TryParse(lengthScale, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var ls) && ls > 0.05)
             {
-                psi.ArgumentList.Add("--length_scale");
-                psi.ArgumentList.Add(ls.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
+                args.Add("--length_scale");
+                args.Add(ls.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (!string.IsNullOrWhiteSpace(extraArgs))
             {
-                foreach (var a in SplitArgs(extraArgs)) psi.ArgumentList.Add(a);
+                foreach (var a in SplitArgs(extraArgs)) args.Add(a);
             }
+            psi.Arguments = string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
 
             using (var p = System.Diagnostics.Process.Start(psi)!)
             {
@@ -228,7 +231,9 @@ namespace YueReader
                     {
                         // Text is written on its own task while stderr is read below, and input is
                         // closed afterwards so the process sees end of input.
-                        p.StandardInput.Write(text ?? "");
+                        // 关键：必须 UTF-8 无 BOM，中文才能被正确识别
+                        var utf8 = new System.Text.UTF8Encoding(false).GetBytes(text ?? "");
+                        p.StandardInput.BaseStream.Write(utf8, 0, utf8.Length);
                     }
                     catch { }
                     try
@@ -238,7 +243,7 @@ namespace YueReader
                     catch { }
                 });
                 var err = await p.StandardError.ReadToEndAsync().ConfigureAwait(false);
-                await p.WaitForExitAsync().ConfigureAwait(false);
+                await System.Threading.Tasks.Task.Run(() => p.WaitForExit()).ConfigureAwait(false);
                 await writeTask.ConfigureAwait(false);
                 // A nonzero exit code is tolerated when the output file exists.
                 if (p.ExitCode != 0 && !System.IO.File.Exists(outFile))
@@ -334,7 +339,7 @@ namespace YueReader
                         if (System.IO.File.Exists(jsonInfo))
                         {
                             var txt = System.IO.File.ReadAllText(jsonInfo);
-                            var m = System.Text.RegularExpressions.Regex.Match(txt, "\"language\"\\s*:\\s*\\{?\\s*\"?([a-zA-Z\\-_]+)\"?");
+                            var m = System.Text.RegularExpressions.Regex.Match(txt, "\"language\"\\s*:\\s*\\{[^}]*?\"code\"\\s*:\\s*\"([a-zA-Z\\-_]+)\"");
                             if (m.Success) lang = m.Groups[1].Value;
                             else
                             {

@@ -9,7 +9,7 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
-        Application.SetDefaultFont(new System.Drawing.Font(new System.Drawing.FontFamily("Microsoft YaHei UI"), 9f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point));
+        // PerMonitorV2 DPI awareness comes from app.manifest, and SetupForm sets its own font (net48 has
+        // neither Application.SetHighDpiMode nor SetDefaultFont).
     }
 }
