@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -88,6 +89,29 @@ namespace YueReader.Tests
 
         /// <summary>What the page in view does: a JSON message posted, or an address requested.</summary>
         public void Page(string line, WebView2 view = null) => Ui.Run(() => (view ?? View).CoreWebView2.PostFromPage(line));
+
+        /// <summary>Waits for a script run in the view that holds text.</summary>
+        public string Ran(string text, WebView2 view = null)
+        {
+            return Ui.Until(() => (view ?? View).CoreWebView2.ScriptsExecuted.FirstOrDefault(s => s.Contains(text)))
+                ?? throw new TimeoutException("not run: " + text);
+        }
+
+        /// <summary>Waits for the host's reply to rid in the view: window.__yueReply(rid, result).</summary>
+        public JObject Reply(string rid, WebView2 view = null)
+        {
+            string s = Ran("window.__yueReply(\"" + rid + "\", ", view);
+            int from = s.IndexOf(", ") + 2;
+            return JObject.Parse(s.Substring(from, s.LastIndexOf(")}catch") - from));
+        }
+
+        /// <summary>Waits for an open window whose title holds title, and gives its view once that has a page.</summary>
+        public static WebView2 Window(string title)
+        {
+            return Ui.Until(() => Application.OpenForms.OfType<Form>().Where(f => f.Text.Contains(title))
+                .SelectMany(f => f.Controls.OfType<WebView2>()).FirstOrDefault(w => w.CoreWebView2 != null))
+                ?? throw new TimeoutException("no window " + title);
+        }
 
         public static string Temp()
         {

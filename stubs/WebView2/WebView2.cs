@@ -151,6 +151,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly Dictionary<string, string> _folders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly List<string> _filters = new List<string>();
         readonly List<string> _scripts = new List<string>();
+        readonly List<string> _executed = new List<string>();
         readonly List<string> _history = new List<string>();
         int _index = -1, _loads;
 
@@ -168,6 +169,7 @@ namespace Microsoft.Web.WebView2.Core
         public string Source { get; private set; } = "about:blank";
         public string DocumentTitle { get; private set; } = "";
         public IReadOnlyList<string> ScriptsOnDocumentCreated => _scripts;
+        public IReadOnlyList<string> ScriptsExecuted { get { lock (_executed) return _executed.ToList(); } }
 
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
@@ -189,6 +191,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
+            lock (_executed) _executed.Add(javaScript);
             Console.Out.WriteLine(javaScript.Replace("\r", " ").Replace("\n", " "));
             Console.Out.Flush();
             return Task.FromResult("null");
