@@ -45,12 +45,17 @@ namespace YueReader.Tests
         /// <summary>Runs a on the UI thread without waiting: for what opens a modal dialog.</summary>
         public static void Post(Action a) => Invoker.BeginInvoke(a);
 
-        /// <summary>Waits until a printed line holds text, and returns that line.</summary>
+        /// <summary>Waits for a response printed on the standard output that holds text, and gives it from its status line on.</summary>
         public static string Printout(string text, int ms = 15000)
         {
             return Until(() =>
             {
-                lock (Printed) return Printed.ToString().Split('\n').FirstOrDefault(l => l.Contains(text));
+                lock (Printed)
+                {
+                    string all = Printed.ToString();
+                    int at = all.LastIndexOf(text);
+                    return at < 0 ? null : all.Substring(all.LastIndexOf("HTTP/1.1 ", Math.Min(all.Length - 1, at + 8)));
+                }
             }, ms) ?? throw new TimeoutException("not printed: " + text);
         }
 
@@ -87,8 +92,9 @@ namespace YueReader.Tests
             Ui.Until(() => View.CoreWebView2?.Source == "https://yueapp.local/index.html");
         }
 
-        /// <summary>What the page in view does: a JSON message posted, or an address requested.</summary>
-        public void Page(string line, WebView2 view = null) => Ui.Run(() => (view ?? View).CoreWebView2.PostFromPage(line));
+        /// <summary>What the page in view does, a JSON message posted or an address requested, without
+        /// waiting for it: a message may open a modal dialog.</summary>
+        public void Page(string line, WebView2 view = null) => Ui.Post(() => (view ?? View).CoreWebView2.PostFromPage(line));
 
         /// <summary>Waits for a script run in the view that holds text.</summary>
         public string Ran(string text, WebView2 view = null)
@@ -121,5 +127,93 @@ namespace YueReader.Tests
         }
 
         public void Dispose() => Ui.Run(() => Form.Close());
+    }
+
+    /// <summary>Mono's dialogs are forms: these answer them as a user would.</summary>
+    static class Dialogs
+    {
+        static Form Find(Func<Form, bool> which) =>
+            Ui.Until(() => Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Modal && which(f))) ?? throw new TimeoutException("no dialog");
+
+        /// <summary>Types each text into the file name box and presses Open or Save: a folder goes there, names choose files.</summary>
+        public static void File(string title, params string[] typed)
+        {
+            var f = Find(x => title == null ? x.GetType().Name == "DialogForm" : x.Text == title);
+            foreach (var text in typed)
+                Ui.Run(() =>
+                {
+                    f.Controls.OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First().Text = text;
+                    f.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+                });
+        }
+
+        /// <summary>Opens the folder tree down to path, selects it and presses OK.</summary>
+        public static void Folder(string path)
+        {
+            var f = Find(x => x.Text == "Browse For Folder");
+            Ui.Run(() =>
+            {
+                var tree = f.Controls.OfType<TreeView>().Single();
+                var node = tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => (string)n.Tag == "MyComputer://");
+                while ((string)node.Tag != path)
+                {
+                    node.Expand();
+                    node = node.Nodes.Cast<TreeNode>().Where(n => path.StartsWith(((string)n.Tag).TrimEnd('/') + "/") || (string)n.Tag == path)
+                        .OrderByDescending(n => ((string)n.Tag).Length).First();
+                }
+                tree.SelectedNode = node;
+                f.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+            });
+        }
+
+        /// <summary>Reads the message box with this caption, presses button and gives its text.</summary>
+        public static string Message(string caption, string button = "OK")
+        {
+            var f = Find(x => x.GetType().Name == "MessageBoxForm" && x.Text == caption);
+            return Ui.Run(() =>
+            {
+                string text = (string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
+                f.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+                return text;
+            });
+        }
+    }
+
+    /// <summary>A web server on 127.0.0.1 for the tests: path -> (status, headers, body).</summary>
+    sealed class Site : IDisposable
+    {
+        readonly System.Net.HttpListener _listener = new System.Net.HttpListener();
+        public readonly string Root;
+
+        public Site(Func<string, Tuple<int, string, string>> serve)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Root = "http://127.0.0.1:" + port + "/";
+            _listener.Prefixes.Add(Root);
+            _listener.Start();
+            new Thread(() =>
+            {
+                while (_listener.IsListening)
+                {
+                    try
+                    {
+                        var c = _listener.GetContext();
+                        var answer = serve(c.Request.Url.AbsolutePath);
+                        c.Response.StatusCode = answer.Item1;
+                        foreach (var h in answer.Item2.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                            c.Response.AddHeader(h.Substring(0, h.IndexOf(':')), h.Substring(h.IndexOf(':') + 1).Trim());
+                        byte[] body = Encoding.UTF8.GetBytes(answer.Item3);
+                        c.Response.OutputStream.Write(body, 0, body.Length);
+                        c.Response.Close();
+                    }
+                    catch { }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => _listener.Close();
     }
 }

@@ -65,6 +65,7 @@ namespace YueReader.Tests
                     Assert.Contains("-v sit/cmn", called);
                     Assert.Contains("<voice name=\"Chinese_(Mandarin,_latin_as_English)\">", called);
                     r.Page("{\"type\":\"tts.stop\"}");
+                    r.Ran("onTtsDone(\"long\")");
                     Assert.Single(r.View.CoreWebView2.ScriptsExecuted, s => s.Contains("onTtsDone(\"long\")"));
                 }
             }

@@ -33,7 +33,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             base.OnPaint(e);
             TextRenderer.DrawText(e.Graphics, CoreWebView2 == null ? "" : CoreWebView2.DocumentTitle + "\n" + CoreWebView2.Source,
-                Font, ClientRectangle, Color.Gray, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                Font, ClientRectangle, Color.Gray, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }
 
         protected override void Dispose(bool disposing)
@@ -197,23 +197,18 @@ namespace Microsoft.Web.WebView2.Core
             return Task.FromResult("null");
         }
 
-        public void Navigate(string uri)
-        {
-            _history.RemoveRange(_index + 1, _history.Count - _index - 1);
-            _history.Add(uri);
-            _index = _history.Count - 1;
-            Load(uri);
-        }
+        public void Navigate(string uri) => Load(uri, true);
         public void GoBack() { if (_index > 0) Load(_history[--_index]); }
         public void GoForward() { if (_index < _history.Count - 1) Load(_history[++_index]); }
         public void Reload() { if (_index >= 0) Load(_history[_index]); }
         public void Stop() { }
 
-        async void Load(string uri)
+        /// <summary>Loads uri; a new navigation (push) joins the history unless it turns out a download.</summary>
+        async void Load(string uri, bool push = false)
         {
             int load = ++_loads;
             string html = "";
-            bool ok = true;
+            bool ok = true, download = false;
             try
             {
                 var u = new Uri(uri);
@@ -227,15 +222,30 @@ namespace Microsoft.Web.WebView2.Core
                         if (cd != null && cd.DispositionType.Equals("attachment", StringComparison.OrdinalIgnoreCase))
                         {
                             await Download(u, cd.FileNameStar ?? cd.FileName, await resp.Content.ReadAsByteArrayAsync());
-                            return;
+                            download = true;
                         }
-                        ok = resp.IsSuccessStatusCode;
-                        html = await resp.Content.ReadAsStringAsync();
+                        else
+                        {
+                            ok = resp.IsSuccessStatusCode;
+                            html = await resp.Content.ReadAsStringAsync();
+                        }
                     }
                 }
             }
             catch { ok = false; }
             if (load != _loads) return;
+            if (download)
+            {
+                // A download leaves the page shown as it was.
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = false });
+                return;
+            }
+            if (push)
+            {
+                _history.RemoveRange(_index + 1, _history.Count - _index - 1);
+                _history.Add(uri);
+                _index = _history.Count - 1;
+            }
             Source = uri;
             var m = Regex.Match(html, "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             string title = m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value).Trim() : "";
