@@ -169,7 +169,7 @@ namespace YueReader.Tests
         /// <summary>Reads the message box with this caption, presses button and gives its text.</summary>
         public static string Message(string caption, string button = "OK")
         {
-            var f = Find(x => x.GetType().Name == "MessageBoxForm" && x.Text == caption);
+            var f = Find(x => x.GetType().Name == "MessageBoxForm" && x.Text == caption && x.Controls.OfType<Button>().Any());
             return Ui.Run(() =>
             {
                 string text = (string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);

@@ -51,7 +51,7 @@ namespace YueReader.Tests
         {
             // An espeak-ng first on PATH that notes how it was called and speaks for a while.
             string bin = Reader.Temp(), log = Path.Combine(bin, "log");
-            File.WriteAllText(Path.Combine(bin, "espeak-ng"), "#!/bin/sh\n[ \"$1\" = --voices ] && exec /usr/bin/espeak-ng --voices\necho \"$@\" >> " + log + "\ncat >> " + log + "\nsleep 20\n");
+            File.WriteAllText(Path.Combine(bin, "espeak-ng"), "#!/bin/sh\n[ \"$1\" = --voices ] && exec /usr/bin/espeak-ng --voices\necho \"$@\" >> " + log + "\ncat >> " + log + "\nexec sleep 20\n");
             System.Diagnostics.Process.Start("chmod", "+x " + bin + "/espeak-ng").WaitForExit();
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", bin + ":" + path);

@@ -151,9 +151,9 @@ internal static class Installer
             if (res.EndsWith("payload.zip", StringComparison.OrdinalIgnoreCase)) { src = asm.GetManifestResourceStream(res); break; }
         if (src == null) throw new Exception("安装包损坏：找不到内置载荷 payload.zip");
 
-        // The trailing separator keeps a sibling such as "C:\App2" from passing the prefix check
-        // for "C:\App".
-        var baseDir = dir.EndsWith("\\") ? dir : dir + "\\";
+        // The trailing separator (the system's) keeps a sibling such as "C:\App2" from passing the
+        // prefix check for "C:\App".
+        var baseDir = dir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? dir : dir + Path.DirectorySeparatorChar;
         using (src)
         using (var zip = new ZipArchive(src, ZipArchiveMode.Read))
         {
