@@ -112,10 +112,10 @@ internal sealed class SetupForm : Form
         _path.Enabled = false;
 
         // Launch is asked about afterwards on the UI thread, so launchAfter stays false. Progress
-        // is marshalled with BeginInvoke and clamped to 0–100, because the bar throws outside its
-        // default range.
+        // is marshalled with Invoke, so the status is set before Run returns and the failure box
+        // reads it, and clamped to 0–100, because the bar throws outside its default range.
         var ok = await Task.Run(() => Installer.Run(dir, _desktop.Checked, launchAfter: false,
-            progress: (pct, msg) => BeginInvoke(new Action(() => { _bar.Value = Math.Max(0, Math.Min(100, pct)); _status.Text = msg; }))));
+            progress: (pct, msg) => Invoke(new Action(() => { _bar.Value = Math.Max(0, Math.Min(100, pct)); _status.Text = msg; }))));
 
         // Back on the UI thread after the await.
         _busy = false;
