@@ -187,11 +187,7 @@ namespace YueReader.Tests
 
         public Site(Func<string, Tuple<int, string, string>> serve)
         {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Root = "http://127.0.0.1:" + port + "/";
+            Root = "http://127.0.0.1:" + FreePort() + "/";
             _listener.Prefixes.Add(Root);
             _listener.Start();
             new Thread(() =>
@@ -212,6 +208,16 @@ namespace YueReader.Tests
                     catch { }
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>A port on 127.0.0.1 that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose() => _listener.Close();

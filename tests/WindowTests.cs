@@ -99,10 +99,7 @@ namespace YueReader.Tests
                 : Tuple.Create(200, "Content-Type: text/html", "<html><title>页" + path + "</title></html>")))
             using (var r = new Reader())
             {
-                var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                closed.Start();
-                string bare = "127.0.0.1:" + ((System.Net.IPEndPoint)closed.LocalEndpoint).Port + "/x";
-                closed.Stop();
+                string bare = "127.0.0.1:" + Site.FreePort() + "/x";
                 r.Page("{\"type\":\"browserOpen\",\"url\":" + Json(site.Root + "a") + "}");
                 var web = Reader.Window("月独 · 浏览器");
                 var form = Ui.Run(() => web.FindForm());
@@ -200,11 +197,7 @@ namespace YueReader.Tests
                 Assert.Contains("Access-Control-Allow-Origin: *", answer);
                 Assert.Contains("X-Book: 7", answer);
 
-                var unused = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                unused.Start();
-                int port = ((System.Net.IPEndPoint)unused.LocalEndpoint).Port;
-                unused.Stop();
-                r.Page("https://yueproxy.local/?url=" + Uri.EscapeDataString("http://127.0.0.1:" + port + "/"));
+                r.Page("https://yueproxy.local/?url=" + Uri.EscapeDataString("http://127.0.0.1:" + Site.FreePort() + "/"));
                 Assert.StartsWith("HTTP/1.1 502", Ui.Printout("HTTP/1.1 502"));
             }
         }

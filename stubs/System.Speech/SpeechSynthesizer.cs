@@ -42,6 +42,7 @@ namespace System.Speech.Synthesis
         Prompt _running;
         Process _process;
         string _voice = "";
+        ReadOnlyCollection<InstalledVoice> _voices;
 
         public int Rate { get; set; }
         public int Volume { get; set; } = 100;
@@ -51,8 +52,10 @@ namespace System.Speech.Synthesis
         static extern int Kill(int pid, int signal);
         const int SIGCONT = 18, SIGSTOP = 19;
 
-        /// <summary>The voices of `espeak-ng --voices`: Id the voice file, Culture its first language code that CultureInfo knows.</summary>
-        public ReadOnlyCollection<InstalledVoice> GetInstalledVoices()
+        /// <summary>The voices of `espeak-ng --voices`, read once: Id the voice file, Culture its first language code that CultureInfo knows.</summary>
+        public ReadOnlyCollection<InstalledVoice> GetInstalledVoices() => _voices ?? (_voices = ReadVoices());
+
+        static ReadOnlyCollection<InstalledVoice> ReadVoices()
         {
             var list = new List<InstalledVoice>();
             var psi = new ProcessStartInfo("espeak-ng", "--voices") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };

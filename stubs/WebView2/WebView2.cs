@@ -54,18 +54,15 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { AdditionalBrowserArguments = additionalBrowserArguments; }
-        public string AdditionalBrowserArguments { get; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { }
     }
 
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
         {
             Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
 
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
@@ -96,7 +93,6 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2WebResourceRequest
     {
         public string Uri { get; set; }
-        public string Method { get; set; } = "GET";
         public CoreWebView2HttpRequestHeaders Headers { get; } = new CoreWebView2HttpRequestHeaders();
     }
 
@@ -136,7 +132,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         public string ResultFilePath { get; set; }
         public bool Handled { get; set; }
-        public bool Cancel { get; set; }
         public CoreWebView2DownloadOperation DownloadOperation { get; } = new CoreWebView2DownloadOperation();
     }
 
@@ -212,8 +207,9 @@ namespace Microsoft.Web.WebView2.Core
             try
             {
                 var u = new Uri(uri);
-                if (_folders.TryGetValue(u.Host, out string folder))
-                    html = File.ReadAllText(Path.Combine(folder, Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/'))));
+                string mapped = MappedFile(u);
+                if (mapped != null)
+                    html = File.ReadAllText(mapped);
                 else if (u.Scheme == "http" || u.Scheme == "https")
                 {
                     using (var resp = await Http.GetAsync(uri))
@@ -254,6 +250,10 @@ namespace Microsoft.Web.WebView2.Core
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok });
         }
 
+        /// <summary>The file that a mapped virtual host serves for u, or null where u's host isn't mapped.</summary>
+        string MappedFile(Uri u) =>
+            _folders.TryGetValue(u.Host, out string folder) ? Path.Combine(folder, Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/'))) : null;
+
         async Task Download(Uri u, string name, byte[] body)
         {
             name = Path.GetFileName((name ?? "").Trim('"'));
@@ -263,7 +263,6 @@ namespace Microsoft.Web.WebView2.Core
                 ResultFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", name)
             };
             DownloadStarting?.Invoke(this, e);
-            if (e.Cancel) return;
             Directory.CreateDirectory(Path.GetDirectoryName(e.ResultFilePath));
             using (var f = File.Create(e.ResultFilePath)) await f.WriteAsync(body, 0, body.Length);
             e.DownloadOperation.SetState(CoreWebView2DownloadState.Completed);
@@ -287,9 +286,8 @@ namespace Microsoft.Web.WebView2.Core
             e.Request.Headers.Add(new KeyValuePair<string, string>("Origin", new Uri(Source).GetLeftPart(UriPartial.Authority)));
             if (_filters.Any(f => Regex.IsMatch(line, "^" + Regex.Escape(f).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase)))
                 WebResourceRequested?.Invoke(this, e);
-            else if (Uri.TryCreate(line, UriKind.Absolute, out Uri u) && _folders.TryGetValue(u.Host, out string folder))
+            else if (Uri.TryCreate(line, UriKind.Absolute, out Uri u) && MappedFile(u) is string path)
             {
-                string path = Path.Combine(folder, Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/')));
                 e.Response = File.Exists(path)
                     ? new CoreWebView2WebResourceResponse { Content = File.OpenRead(path), StatusCode = 200, ReasonPhrase = "OK", Headers = "" }
                     : new CoreWebView2WebResourceResponse { Content = Stream.Null, StatusCode = 404, ReasonPhrase = "Not Found", Headers = "" };
