@@ -64,9 +64,12 @@ namespace YueReader.Tests
                     string called = File.ReadAllText(log);
                     Assert.Contains("-v sit/cmn", called);
                     Assert.Contains("<voice name=\"Chinese_(Mandarin,_latin_as_English)\">", called);
-                    r.Page("{\"type\":\"tts.stop\"}");
+                    // Stop and the next paragraph at once: only the stopped one is done.
+                    Ui.Post(() => { r.View.CoreWebView2.PostFromPage("{\"type\":\"tts.stop\"}"); r.View.CoreWebView2.PostFromPage("{\"type\":\"tts.speak\",\"text\":\"第二段\",\"id\":\"next\"}"); });
                     r.Ran("onTtsDone(\"long\")");
+                    Ui.Until(() => File.ReadAllText(log).Contains("第二段"));
                     Assert.Single(r.View.CoreWebView2.ScriptsExecuted, s => s.Contains("onTtsDone(\"long\")"));
+                    Assert.DoesNotContain(r.View.CoreWebView2.ScriptsExecuted, s => s.Contains("onTtsDone(\"next\")"));
                 }
             }
             finally { Environment.SetEnvironmentVariable("PATH", path); }

@@ -188,10 +188,16 @@ namespace YueReader.Tests
         [Fact]
         public void ProxyAnswersForTheHostOrWith502()
         {
-            using (var site = new Site(path => Tuple.Create(201, "X-Book: 7", "代理的正文" + path)))
+            bool asked = false;
+            using (var site = new Site(path => { asked = true; System.Threading.Thread.Sleep(2000); return Tuple.Create(201, "X-Book: 7", "代理的正文" + path); }))
             using (var r = new Reader())
             {
                 r.Page("https://yueproxy.local/?url=" + Uri.EscapeDataString(site.Root + "p?q=1"));
+                // The window answers while the slow site hasn't.
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => asked, 15000));
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                Ui.Run(() => { });
+                Assert.True(clock.ElapsedMilliseconds < 1000, clock.ElapsedMilliseconds + " ms");
                 string answer = Ui.Printout("代理的正文/p");
                 Assert.StartsWith("HTTP/1.1 201", answer);
                 Assert.Contains("Access-Control-Allow-Origin: *", answer);

@@ -230,7 +230,7 @@ namespace YueReader
                 "--autoplay-policy=no-user-gesture-required");
             _env = await CoreWebView2Environment.CreateAsync(null, userDataFolder, envOptions);
             await _web.EnsureCoreWebView2Async(_env);
-            SetupCore(_web.CoreWebView2, _web);
+            await SetupCore(_web.CoreWebView2, _web);
             SetupProxy(_web.CoreWebView2);
             _tts.OnDone = (id) =>
             {
@@ -263,7 +263,7 @@ namespace YueReader
                     string t = core.DocumentTitle;
                     if (string.IsNullOrWhiteSpace(t)) return;
                     if (ReferenceEquals(host, _web)) Text = t;
-                    else if (_miniForm != null) _miniForm.Text = t.Contains("月独") ? t + " · 小窗" : t + " · 月独 · 小窗";
+                    else if (ReferenceEquals(host, _miniWeb) && _miniForm != null) _miniForm.Text = t.Contains("月独") ? t + " · 小窗" : t + " · 月独 · 小窗";
                 }
                 catch { }
             };
@@ -302,8 +302,10 @@ namespace YueReader
             }
             catch { }
         }
-        void OnProxyRequest(object sender, CoreWebView2WebResourceRequestedEventArgs e)
+        // The fetch is awaited under a deferral, so a slow site doesn't hold the window.
+        async void OnProxyRequest(object sender, CoreWebView2WebResourceRequestedEventArgs e)
         {
+            var deferral = e.GetDeferral();
             try
             {
                 var u = new Uri(e.Request.Uri);
@@ -324,9 +326,9 @@ namespace YueReader
                             || k.Equals("User-Agent", StringComparison.OrdinalIgnoreCase) || k.Equals("Accept-Encoding", StringComparison.OrdinalIgnoreCase)) continue;
                         try { req.Headers.TryAddWithoutValidation(k, h.Value); } catch { }
                     }
-                    using (var resp = ProxyClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
+                    using (var resp = await ProxyClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead))
                     {
-                        byte[] body = resp.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+                        byte[] body = await resp.Content.ReadAsByteArrayAsync();
                         var ms = new System.IO.MemoryStream(body, false);
                         var sb = new System.Text.StringBuilder();
                         sb.Append("HTTP/1.1 ").Append((int)resp.StatusCode).Append(' ').Append(resp.ReasonPhrase).Append("\r\n");
@@ -356,6 +358,7 @@ namespace YueReader
                 }
                 catch { }
             }
+            finally { deferral.Complete(); }
         }
 
         // ---- 消息派发 ----
@@ -686,6 +689,7 @@ namespace YueReader
             _chromeDark = dark;
             ApplyDarkTitleBar(Handle, dark);
             if (_miniForm != null && !_miniForm.IsDisposed) ApplyDarkTitleBar(_miniForm.Handle, dark);
+            if (_browserForm != null && !_browserForm.IsDisposed) ApplyDarkTitleBar(_browserForm.Handle, dark);
             try { BackColor = dark ? Color.FromArgb(24, 24, 26) : Color.White; } catch { }
         }
         static void ApplyDarkTitleBar(IntPtr hwnd, bool dark)

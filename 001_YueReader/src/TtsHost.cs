@@ -13,6 +13,7 @@ namespace YueReader
     {
         private SpeechSynthesizer? _synth;
         private string _currentId = "";
+        private Prompt? _currentPrompt;
 
         public System.Action<string>? OnDone { get; set; }
         public System.Action<string>? OnError { get; set; }
@@ -30,9 +31,12 @@ namespace YueReader
                     _synth = new SpeechSynthesizer();
                     _synth.SpeakCompleted += (s, e) =>
                     {
+                        // Only the latest prompt's completion reports: a cancelled or earlier one
+                        // that ends late must not take the id of the speech that followed it.
                         // Read and clear the id before invoking OnDone. Whichever of this handler
                         // and Stop reads the id first reports it, and the other sees "" and stays
                         // silent.
+                        if (e.Prompt != _currentPrompt) return;
                         var id = _currentId; _currentId = "";
                         if (!string.IsNullOrEmpty(id)) OnDone?.Invoke(id);
                     };
@@ -105,14 +109,14 @@ namespace YueReader
                 var ssml = BuildSsml(text, voiceId, pitch);
                 try
                 {
-                    s.SpeakSsmlAsync(ssml);
+                    _currentPrompt = s.SpeakSsmlAsync(ssml);
                 }
                 catch
                 {
                     // The fallback reuses the same id so plain-text speech still reports
                     // completion.
                     _currentId = id ?? "";
-                    s.SpeakAsync(text);
+                    _currentPrompt = s.SpeakAsync(text);
                 }
             }
             catch (System.Exception ex)

@@ -28,15 +28,17 @@ namespace System.Speech.Synthesis
         public VoiceInfo VoiceInfo { get; internal set; }
     }
 
+    /// <summary>One queued speech: what SpeakAsync gives back and SpeakCompleted names.</summary>
+    public class Prompt { internal string Text, Voice; internal bool Ssml, Done; internal int Rate, Volume; internal SynchronizationContext Context; }
+
     public class SpeakCompletedEventArgs : AsyncCompletedEventArgs
     {
-        internal SpeakCompletedEventArgs(Exception error, bool cancelled) : base(error, cancelled, null) { }
+        internal SpeakCompletedEventArgs(Prompt prompt, Exception error, bool cancelled) : base(error, cancelled, null) { Prompt = prompt; }
+        public Prompt Prompt { get; }
     }
 
     public sealed class SpeechSynthesizer
     {
-        sealed class Prompt { public string Text, Voice; public bool Ssml, Done; public int Rate, Volume; public SynchronizationContext Context; }
-
         readonly object _lock = new object();
         readonly Queue<Prompt> _queue = new Queue<Prompt>();
         Prompt _running;
@@ -90,19 +92,20 @@ namespace System.Speech.Synthesis
             _voice = v.VoiceInfo.Id;
         }
 
-        public void SpeakAsync(string textToSpeak) => Enqueue(textToSpeak, false);
-        public void SpeakSsmlAsync(string textToSpeak) => Enqueue(textToSpeak, true);
+        public Prompt SpeakAsync(string textToSpeak) => Enqueue(textToSpeak, false);
+        public Prompt SpeakSsmlAsync(string textToSpeak) => Enqueue(textToSpeak, true);
 
-        void Enqueue(string text, bool ssml)
+        Prompt Enqueue(string text, bool ssml)
         {
             var prompt = new Prompt { Text = text, Ssml = ssml, Voice = _voice, Rate = Rate, Volume = Volume, Context = SynchronizationContext.Current };
             lock (_lock)
             {
                 _queue.Enqueue(prompt);
-                if (_running != null) return;
+                if (_running != null) return prompt;
                 _running = prompt;
             }
             Task.Run(() => SpeakQueue());
+            return prompt;
         }
 
         void SpeakQueue()
@@ -138,8 +141,9 @@ namespace System.Speech.Synthesis
         void Complete(Prompt prompt, Exception error, bool cancelled)
         {
             lock (_lock) { if (prompt.Done) return; prompt.Done = true; }
-            var e = new SpeakCompletedEventArgs(error, cancelled);
-            if (prompt.Context == null || prompt.Context == SynchronizationContext.Current) SpeakCompleted?.Invoke(this, e);
+            // Raised later on the speaker's context, even for a prompt cancelled there, as the real one does.
+            var e = new SpeakCompletedEventArgs(prompt, error, cancelled);
+            if (prompt.Context == null) SpeakCompleted?.Invoke(this, e);
             else prompt.Context.Post(_ => SpeakCompleted?.Invoke(this, e), null);
         }
 

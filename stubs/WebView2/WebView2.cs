@@ -100,6 +100,17 @@ namespace Microsoft.Web.WebView2.Core
     {
         public CoreWebView2WebResourceRequest Request { get; internal set; }
         public CoreWebView2WebResourceResponse Response { get; set; }
+        internal Action Respond;
+        internal bool Deferred;
+        /// <summary>The response is taken when the deferral completes instead of when the handler returns.</summary>
+        public CoreWebView2Deferral GetDeferral() { Deferred = true; return new CoreWebView2Deferral(Respond); }
+    }
+
+    public class CoreWebView2Deferral
+    {
+        readonly Action _complete;
+        internal CoreWebView2Deferral(Action complete) { _complete = complete; }
+        public void Complete() => _complete();
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -282,6 +293,7 @@ namespace Microsoft.Web.WebView2.Core
                 return;
             }
             var e = new CoreWebView2WebResourceRequestedEventArgs { Request = new CoreWebView2WebResourceRequest { Uri = line } };
+            e.Respond = () => Respond(line, e.Response);
             e.Request.Headers.Add(new KeyValuePair<string, string>("Accept", "*/*"));
             e.Request.Headers.Add(new KeyValuePair<string, string>("Origin", new Uri(Source).GetLeftPart(UriPartial.Authority)));
             if (_filters.Any(f => Regex.IsMatch(line, "^" + Regex.Escape(f).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase)))
@@ -292,7 +304,11 @@ namespace Microsoft.Web.WebView2.Core
                     ? new CoreWebView2WebResourceResponse { Content = File.OpenRead(path), StatusCode = 200, ReasonPhrase = "OK", Headers = "" }
                     : new CoreWebView2WebResourceResponse { Content = Stream.Null, StatusCode = 404, ReasonPhrase = "Not Found", Headers = "" };
             }
-            var r = e.Response;
+            if (!e.Deferred) e.Respond();
+        }
+
+        static void Respond(string line, CoreWebView2WebResourceResponse r)
+        {
             if (r == null) { Console.Out.WriteLine("(no response: " + line + ")"); return; }
             string body;
             using (var reader = new StreamReader(r.Content, Encoding.UTF8)) body = reader.ReadToEnd();
