@@ -93,7 +93,8 @@ namespace YueReader.Tests
             Assert.True(Ui.Until(() => go.Enabled));
 
             string dir = Path.Combine(Reader.Temp(), "YueReader");
-            Ui.Post(() => { path.Text = dir; go.PerformClick(); });
+            // Closing the window while it installs waits for the install.
+            Ui.Post(() => { path.Text = dir; go.PerformClick(); form.Close(); });
             Assert.Equal("月独 安装完成。\n\n现在启动吗？", Dialogs.Message("月独", "Yes"));
             Assert.Equal(100, Ui.Run(() => bar.Value));
             Assert.True(Ui.Until(() => form.IsDisposed));

@@ -195,7 +195,7 @@ internal static class Installer
             "$dir = Split-Path -Parent $MyInvocation.MyCommand.Path",
             "Get-Process YueReader | Stop-Process -Force",
             "Start-Sleep -Milliseconds 500",
-            "Remove-Item -LiteralPath (Join-Path $env:USERPROFILE 'Desktop\\月独.lnk') -Force",
+            "Remove-Item -LiteralPath (Join-Path ([Environment]::GetFolderPath('DesktopDirectory')) '月独.lnk') -Force",
             "Remove-Item -LiteralPath (Join-Path $env:APPDATA 'Microsoft\\Windows\\Start Menu\\Programs\\月独') -Recurse -Force",
             @"Remove-Item -LiteralPath 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Uninstall\YueReader' -Recurse -Force",
             @"$wipe = ""Start-Sleep -Seconds 2; Remove-Item -LiteralPath '$dir' -Recurse -Force""",

@@ -46,7 +46,7 @@ internal sealed class SetupForm : Form
         {
             using var d = new FolderBrowserDialog { Description = "选择 月独 的安装目录", SelectedPath = _path.Text };
             if (d.ShowDialog(this) == DialogResult.OK)
-                _path.Text = Path.Combine(d.SelectedPath, "YueReader");
+                _path.Text = Path.GetFileName(d.SelectedPath) == "YueReader" ? d.SelectedPath : Path.Combine(d.SelectedPath, "YueReader");
         };
 
         _desktop.Text = "创建桌面快捷方式";
@@ -73,6 +73,8 @@ internal sealed class SetupForm : Form
         _close.Size = new Size(100, 34); _close.Location = new Point(432, 316);
         _close.FlatStyle = FlatStyle.System;
         _close.Click += (s, e) => Close();
+        // Like 退出, the title bar's close waits for a running install: the install reports to this window.
+        FormClosing += (s, e) => e.Cancel = _busy;
 
         Controls.AddRange(new Control[] { title, sub, bar2, lbl, _path, browse, _desktop, _launch,
                                           _space, _bar, _status, _go, _close });
@@ -111,9 +113,10 @@ internal sealed class SetupForm : Form
         _go.Enabled = _close.Enabled = false;
         _path.Enabled = false;
 
-        // Launch is asked about afterwards on the UI thread, so launchAfter stays false. Progress
-        // is marshalled with Invoke, so the status is set before Run returns and the failure box
-        // reads it, and clamped to 0–100, because the bar throws outside its default range.
+        // Launch is asked about afterwards on the UI thread when its box is ticked, so launchAfter
+        // stays false. Progress is marshalled with Invoke, so the status is set before Run returns
+        // and the failure box reads it, and clamped to 0–100, because the bar throws outside its
+        // default range.
         var ok = await Task.Run(() => Installer.Run(dir, _desktop.Checked, launchAfter: false,
             progress: (pct, msg) => Invoke(new Action(() => { _bar.Value = Math.Max(0, Math.Min(100, pct)); _status.Text = msg; }))));
 
@@ -129,7 +132,7 @@ internal sealed class SetupForm : Form
             return;
         }
         _status.Text = "已安装到 " + dir;
-        if (MessageBox.Show(this, "月独 安装完成。\n\n现在启动吗？", "月独",
+        if (_launch.Checked && MessageBox.Show(this, "月独 安装完成。\n\n现在启动吗？", "月独",
                             MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
             Installer.TryLaunch(dir);
         Close();
