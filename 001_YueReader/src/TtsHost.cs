@@ -33,10 +33,10 @@ namespace YueReader
                     {
                         // Only the latest prompt's completion reports: a cancelled or earlier one
                         // that ends late must not take the id of the speech that followed it.
+                        if (e.Prompt != _currentPrompt) return;
                         // Read and clear the id before invoking OnDone. Whichever of this handler
                         // and Stop reads the id first reports it, and the other sees "" and stays
                         // silent.
-                        if (e.Prompt != _currentPrompt) return;
                         var id = _currentId; _currentId = "";
                         if (!string.IsNullOrEmpty(id)) OnDone?.Invoke(id);
                     };
