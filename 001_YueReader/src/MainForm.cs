@@ -76,7 +76,7 @@ namespace YueReader
                 urlBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; BrowserNavigate(urlBox.Text); } };
                 form.FormClosed += (s, e) => { try { w.Dispose(); } catch { } _browserForm = null; _browserWeb = null; _browserUrl = null; };
                 form.Show(this);
-                DesignateChrome(_chromeDark);
+                SetChromeDark(_chromeDark);
                 urlBox.Text = string.IsNullOrWhiteSpace(url) ? "about:blank" : NormalizeUrl(url);
                 await w.EnsureCoreWebView2Async(_env);
                 w.CoreWebView2.NavigationCompleted += (s, e) =>
@@ -239,7 +239,7 @@ namespace YueReader
                 Fire(wv ?? _web, "window.YueNative && window.YueNative.onTtsDone", JQuote(id));
             };
             _tts.OnError = (msg) => Fire(_web, "window.YueNative && window.YueNative.onTtsError", JQuote(msg));
-            DesignateChrome(false);
+            SetChromeDark(false);
             _web.CoreWebView2.Navigate("https://" + HostName + "/index.html");
         }
 
@@ -392,7 +392,7 @@ namespace YueReader
                         await OnMiniWindowCommand(src, (bool?)o["on"] ?? false, (bool?)o["top"] ?? false, (string)o["book"] ?? "");
                         break;
                     case "chrome":
-                        DesignateChrome((bool?)o["dark"] ?? false);
+                        SetChromeDark((bool?)o["dark"] ?? false);
                         break;
                     case "piperModels":
                         Reply(src, rid, true, TtsHost.PiperModels((string)o["dir"] ?? ""), null, null); break;
@@ -638,10 +638,10 @@ namespace YueReader
                 };
                 var w = new WebView2 { Dock = DockStyle.Fill };
                 form.Controls.Add(w);
-                Rectangle ja = Screen.FromControl(this).WorkingArea;
-                int left = Math.Min(Math.Max(ja.Left, Right - 460), ja.Right - form.Width);
-                int top2 = Math.Max(ja.Top, Top + 24);
-                form.Location = new Point(left, top2);
+                Rectangle area = Screen.FromControl(this).WorkingArea;
+                int left = Math.Min(Math.Max(area.Left, Right - 460), area.Right - form.Width);
+                int top = Math.Max(area.Top, Top + 24);
+                form.Location = new Point(left, top);
                 _miniForm = form;
                 _miniWeb = w;
                 _miniBookId = bookId;
@@ -653,7 +653,7 @@ namespace YueReader
                     Fire(_web, "window.YueNative && window.YueNative.onMiniClosed", "");
                 };
                 form.Show(this);
-                DesignateChrome(_chromeDark);
+                SetChromeDark(_chromeDark);
                 await w.EnsureCoreWebView2Async(_env);
                 await SetupCore(w.CoreWebView2, w);
                 w.CoreWebView2.Navigate(MiniUrl(bookId));
@@ -684,7 +684,7 @@ namespace YueReader
         bool _chromeDark;
         [DllImport("dwmapi.dll")]
         static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
-        void DesignateChrome(bool dark)
+        void SetChromeDark(bool dark)
         {
             _chromeDark = dark;
             ApplyDarkTitleBar(Handle, dark);

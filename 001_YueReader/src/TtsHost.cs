@@ -65,10 +65,7 @@ namespace YueReader
                     });
                 }
                 // 中文在前
-                list = System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.ThenBy(
-                        System.Linq.Enumerable.OrderByDescending(list, d => d["lang"].StartsWith("zh")),
-                        d => d["name"]));
+                list = list.OrderByDescending(d => d["lang"].StartsWith("zh")).ThenBy(d => d["name"]).ToList();
             }
             catch (System.Exception ex) { OnError?.Invoke("枚举系统语音失败：" + ex.Message); }
             return list;
@@ -132,26 +129,19 @@ namespace YueReader
         {
             var sb = new System.Text.StringBuilder();
             sb.Append("<?xml version=\"1.0\"?><speak version=\"1.0\" xmlns=\"http://www.w3.org/2001/10/synthesis\" xml:lang=\"zh-CN\">");
-            if (!string.IsNullOrEmpty(voiceId)) sb.Append("<voice name=\"").Append(SecurityElementEscape(voiceId)).Append("\">");
+            if (!string.IsNullOrEmpty(voiceId)) sb.Append("<voice name=\"").Append(System.Security.SecurityElement.Escape(voiceId)).Append("\">");
             // 音高：pitch 0.6~1.6 -> x-low..x-high （SSML 标准值）
             string p = pitch <= 0.7 ? "x-low" : pitch <= 0.9 ? "low" : pitch <= 1.1 ? "medium" : pitch <= 1.4 ? "high" : "x-high";
             // Pitch picks a named level: 0.8 gives low, 1.0 medium, 1.2 high, 1.5 x-high.
             sb.Append("<prosody pitch=\"").Append(p).Append("\">");
             // The text is escaped because it is placed inside markup; the voice id goes into an
             // attribute value.
-            sb.Append(SecurityElementEscape(text));
+            sb.Append(System.Security.SecurityElement.Escape(text));
             sb.Append("</prosody>");
             if (!string.IsNullOrEmpty(voiceId)) sb.Append("</voice>");
             sb.Append("</speak>");
             return sb.ToString();
         }
-
-        /// <summary>
-        /// &amp; is replaced first so the entities added by the later replacements are not escaped
-        /// twice.
-        /// </summary>
-        private static string SecurityElementEscape(string s) =>
-            (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;");
 
         /// <summary>选第一个已启用的中文语音，没有则保持默认。</summary>
         private void SelectBestChineseVoice(SpeechSynthesizer s)
