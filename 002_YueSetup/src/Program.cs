@@ -252,12 +252,12 @@ internal static class Installer
         using var k = Registry.CurrentUser.CreateSubKey(RegPath);
         if (k == null) return;
         // Holds the main exe path and is used only for the icon.
-        var uninst = Path.Combine(dir, ExeName);
+        var exe = Path.Combine(dir, ExeName);
         k.SetValue("DisplayName", "月独 1.0.0");
         k.SetValue("DisplayVersion", AppVersion);
         k.SetValue("Publisher", Publisher);
         k.SetValue("InstallLocation", dir);
-        k.SetValue("DisplayIcon", uninst + ",0");
+        k.SetValue("DisplayIcon", exe + ",0");
         k.SetValue("UninstallString", Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.System),
             @"WindowsPowerShell\v1.0\powershell.exe")
@@ -322,12 +322,12 @@ internal static class Installer
         if (HasWebView2()) { p(96, "WebView2 运行时已存在"); return; }
         // The bootstrapper is expected in the payload's assets folder. If it is absent, that is
         // only a notice, not a failure.
-        var seed = Path.Combine(dir, "assets", "MicrosoftEdgeWebview2Setup.exe");
-        if (!File.Exists(seed)) { p(96, "提示：未检测到 WebView2 运行时，首次启动可能需要联网安装"); return; }
+        var bootstrapper = Path.Combine(dir, "assets", "MicrosoftEdgeWebview2Setup.exe");
+        if (!File.Exists(bootstrapper)) { p(96, "提示：未检测到 WebView2 运行时，首次启动可能需要联网安装"); return; }
         p(92, "正在安装 WebView2 运行时（可能需要一两分钟）…");
         try
         {
-            var psi = new ProcessStartInfo(seed, "/silent /install") { UseShellExecute = false, CreateNoWindow = true };
+            var psi = new ProcessStartInfo(bootstrapper, "/silent /install") { UseShellExecute = false, CreateNoWindow = true };
             using var proc = Process.Start(psi);
             // Waits up to 600000 ms (10 min). The exit code is ignored, and the outcome is
             // re-checked through HasWebView2.

@@ -35,7 +35,7 @@ internal sealed class SetupForm : Form
                                 ForeColor = Color.FromArgb(38, 34, 30), AutoSize = true, Location = new Point(28, 24) };
         var sub = new Label { Text = "跨平台电子书阅读器 · v1.0.0", ForeColor = Color.FromArgb(120, 112, 104),
                               AutoSize = true, Location = new Point(32, 70) };
-        var bar2 = new Label { BorderStyle = BorderStyle.Fixed3D, Height = 2, Width = 504, Location = new Point(28, 100) };
+        var separator = new Label { BorderStyle = BorderStyle.Fixed3D, Height = 2, Width = 504, Location = new Point(28, 100) };
 
         var lbl = new Label { Text = "安装位置", ForeColor = Color.FromArgb(90, 84, 78), AutoSize = true,
                               Location = new Point(28, 120) };
@@ -76,7 +76,7 @@ internal sealed class SetupForm : Form
         // Like 退出, the title bar's close waits for a running install: the install reports to this window.
         FormClosing += (s, e) => e.Cancel = _busy;
 
-        Controls.AddRange(new Control[] { title, sub, bar2, lbl, _path, browse, _desktop, _launch,
+        Controls.AddRange(new Control[] { title, sub, separator, lbl, _path, browse, _desktop, _launch,
                                           _space, _bar, _status, _go, _close });
 
         // 预估所需空间
